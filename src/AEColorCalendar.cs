@@ -10,6 +10,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.WebPartPages;
 
 
 
@@ -54,6 +55,35 @@ namespace AEColorCalendarWebpart
 		protected bool _PrintButton;
 		protected bool _ExportEnabled;
 		protected bool _AlertMe;
+		protected string _SiteName = "";
+		protected string _ListName = "";
+		protected string _ViewName = "";
+		protected int _CalendarWidth;
+		protected int _CalendarHeight;
+		protected string _CategoryColumn = "";
+		protected string _CategoryColors = "";
+		protected string _StatusColumn = "";
+		protected string _StatusColors = "";
+		protected bool _UseDetailsView;
+		protected bool _DetailsViewPopup;
+		protected bool _ShowTitles;
+		protected bool _ShowTimes;
+		protected bool _Modern;
+		protected string _FieldTemplate = "";
+		protected string _TooltipTemplate = "";
+		protected legendposition _LegendPosition;
+		protected int _NbrItems;
+		protected string _CalendarStartDate = "";
+		protected string _DayViewLink = "";
+		protected string _DetailViewLink = "";
+		protected string _TitleColor = "";
+		protected string _DayHeaderColor = "";
+		protected string _WeekdayColor = "";
+		protected string _TodayColor = "";
+		protected string _OtherMonthsColor = "";
+		protected string _Localization = "";
+		protected string _Options = "";
+		protected string _LicenseKey = "";
 		protected DateTime _InstallDate;
 		private int Licensed = 0;
 
@@ -120,6 +150,77 @@ namespace AEColorCalendarWebpart
 		private legendposition legendPosition;
 		private bool showPhotos;
 		private bool prevNextUseFont;
+		private static string _FarmCode = null;
+		private static int _FarmServerCount = -2;
+		private string dmp = "";
+		private string lit = "";
+		private List<IFilterValues> filterProviders = new List<IFilterValues>();
+		private string myConnField;
+		private Calendar cv;
+		private bool cvOk = false;
+		private string siteName = "";
+		private string viewName = "";
+		private string categoryColumn = "";
+		private string statusColumn = "";
+		private bool showTimes;
+		private string fTemplate = "";
+		private string tooltipTemplate = "";
+		private int itemsPerDay;
+		private string dayviewLink = "";
+		private string detailViewLink = "";
+		private ArrayList catNames = new ArrayList();
+		private ArrayList catColors = new ArrayList();
+		private ArrayList catFontColors = new ArrayList();
+		private string defaultCategoryColor = "";
+		private string defaultCategoryFontColor = "";
+		private ArrayList statNames = new ArrayList();
+		private ArrayList statColors = new ArrayList();
+		// Options
+		private string timeFormat = "";
+		private int newFlagDays = -1;
+		private string weekendStyle = "";
+		private string iconType = "png";
+		private string iconPath = "/_layouts/images/";
+		private string iconStyle = "";
+		private string registerLink = "";
+		private string soldOut = "";
+		private string multiDayColor = "";
+		private string detailPopupTitle = "";
+		private string boxCss = "";
+		private string boxBorder = "";
+		private string cellStyle = "";
+		private string dayStyle = "";
+		private string timStyle = "";
+		private string audienceColumn = "";
+		private bool allowAnonymousUsers;
+		private string filterWildcard = "";
+		private string titleColumn = "Title";
+		private string description = "Description";
+		private string morePeriod = "day";
+		private string showMore = "more..";
+		private string startTimeField = "EventDate";
+		private string endTimeField = "EndDate";
+		private string moreMaximized = "";
+		private int tinyBoxHeight = 8;
+		private bool moreExpand;
+		private int capacity = -1;
+		// Lists and request
+		private string staPassed = "";
+		private bool hasAllDayField;
+		private string layoutsPath = "/_layouts/";
+		private uint webLCID;
+		private string calendarURL = "";
+		private string calendarWebUrl = "";
+		private string newItemURL = "";
+		private string[] calendarNames = new string[] { };
+		private string[] viewNames = new string[] { };
+		private string[] listDisplayName = new string[] { };
+		private Guid[] listGuid = new Guid[] { };
+		private string[] calendarUrl = new string[] { };
+		private string[] detailsViewURL = new string[] { };
+		private SPListItemCollection[] listItems = new SPListItemCollection[] { };
+		private string[] filterConnectionColumn = new string[] { };
+		private string[] filterConnectionValues = new string[] { };
 
 		/// <summary>
 		/// Set through the web part field connection; stays null when no provider is connected.
@@ -572,5 +673,8 @@ namespace AEColorCalendarWebpart
 		}
 
 	}
+
+	public enum legendlayouts { none, horizontal, vertical }
+	public enum legendposition { top, bottom }
 
 }

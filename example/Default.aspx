@@ -1,0 +1,81 @@
+<%@ Page Language="C#" %>
+<%@ Register Assembly="AEColorCalendarWebpart" Namespace="AEColorCalendarWebpart" TagPrefix="ae" %>
+<%@ Import Namespace="System.Collections.ObjectModel" %>
+<%@ Import Namespace="System.ComponentModel" %>
+<%@ Import Namespace="System.Web.UI.WebControls.WebParts" %>
+<%@ Import Namespace="Microsoft.SharePoint.WebPartPages" %>
+<script runat="server">
+    // The example plays the SharePoint page: it does the host's part that Mono's System.Web lacks
+    // (no WebPartManager, connections or EditorZone), and nothing more.
+
+    // ?filter=Column:Value1|Value2 connects this filter provider.
+    class FilterProvider : IFilterValues
+    {
+        public string ParameterName { get; set; }
+        public ReadOnlyCollection<string> ParameterValues { get; set; }
+        public void SetConsumerParameters(ReadOnlyCollection<ConsumerParameter> parameters) { }
+    }
+
+    // ?date=yyyy-mm-dd connects this field provider.
+    class FieldProvider : IWebPartField
+    {
+        public string Value;
+        public PropertyDescriptor Schema { get { return null; } }
+        public void GetFieldValue(FieldCallback callback) { callback(Value); }
+    }
+
+    EditorPart editor;
+
+    protected override void OnInit(EventArgs e)
+    {
+        base.OnInit(e);
+        if (Request.QueryString["edit"] == "1")
+        {
+            // as an EditorZone would: the editor part of the web part, with WebPartToEdit set
+            editor = cal.CreateEditorParts()[0];
+            typeof(EditorPart).GetField("webPartToEdit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(editor, cal);
+            editorHolder.Controls.Add(editor);
+        }
+    }
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        string filter = Request.QueryString["filter"];
+        if (filter != null)
+        {
+            int i = filter.IndexOf(':');
+            FilterProvider p = new FilterProvider();
+            p.ParameterName = filter.Substring(0, i);
+            p.ParameterValues = new ReadOnlyCollection<string>(filter.Substring(i + 1).Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries));
+            cal.SetConsumerFilterConnection(p);
+        }
+        if (Request.QueryString["date"] != null)
+        {
+            FieldProvider f = new FieldProvider();
+            f.Value = Request.QueryString["date"];
+            cal.SetConnectionInterface(f);
+        }
+        if (editor != null)
+        {
+            if (IsPostBack) { editor.ApplyChanges(); } else { editor.SyncChanges(); }
+        }
+    }
+</script>
+<!DOCTYPE html>
+<html>
+<head runat="server"><title>AEColorCalendar example</title></head>
+<body>
+<form id="form1" runat="server">
+    <ae:AEColorCalendar ID="cal" runat="server"
+        ListName="Calendar;Holidays" CategoryColumn="Category"
+        CategoryColors="Meeting=#4f81bd,white;Travel=#9bbb59;Deadline=#c0504d,white;Training=#f79646;*=#dddddd"
+        StatusColors="Calendar=#1f497d;Holidays=#e36c09" CategoryLegend="horizontal" LegendPosition="bottom"
+        ShowTitles="true" ShowTimes="true" ShowEndTime="true" UseDetailsView="true" IcalExport="true"
+        FieldTemplate="Location;Capacity" TooltipTemplate="Time;Location;Description" NbrItems="3"
+        AddNewItem="true" OpenCalendar="true" PrintButton="true" ExportEnabled="true" AlertMe="true"
+        TitleColor="white,#1f497d" DayHeaderColor="#1f497d,#dbe5f1" WeekdayColor="#ffffff" TodayColor="#ffffcc" OtherMonthsColor="#f2f2f2"
+        Options="registerlink=/Lists/AEAttendees/NewForm.aspx?EventID={id}&EventDate={ed};soldout=Sold out;newflagdays=30" />
+    <asp:PlaceHolder ID="editorHolder" runat="server" />
+</form>
+</body>
+</html>
