@@ -50,9 +50,9 @@ namespace AEColorCalendarWebpart
 		    return "Farm: " + FarmCode() + " (" + FarmDesc() + ")<br>" + state;
 		}
 
-		// The text of a value, without the "id;#" of lookups and users.
-		private static string ItemText(object value) {
-		    string s = value == null ? "" : value.ToString();
+		// The text of a column, without the "id;#" of lookups and users; "" where the list lacks it.
+		private static string ItemText(SPListItem li, string column) {
+		    string s = li.Fields.ContainsField(column) && li[column] != null ? li[column].ToString() : "";
 		    int i = s.IndexOf(";#");
 		    return i >= 0 ? s.Substring(i + 2) : s;
 		}
@@ -87,10 +87,9 @@ namespace AEColorCalendarWebpart
 		        foreach (SPListItem li in listItems[n]) {
 		            DateTime start = Convert.ToDateTime(li[startTimeField]), end = li[endTimeField] == null ? start : Convert.ToDateTime(li[endTimeField]);
 		            if (start >= first.AddMonths(1) || end < first) { continue; }
-		            csv.Append(CsvQuote(ItemText(li[titleColumn])) + "," + start.ToString("yyyy-MM-dd HH:mm") + "," + end.ToString("yyyy-MM-dd HH:mm") + ",");
-		            csv.Append(li.Fields.ContainsField("Location") ? CsvQuote(ItemText(li["Location"])) : "");
-		            if (categoryColumn != "") { csv.Append("," + CsvQuote(categoryColumn == "View" ? viewNames[n] : ItemText(li[categoryColumn]))); }
-		            if (statusColumn != "") { csv.Append("," + CsvQuote(ItemText(li[statusColumn]))); }
+		            csv.Append(CsvQuote(ItemText(li, titleColumn)) + "," + start.ToString("yyyy-MM-dd HH:mm") + "," + end.ToString("yyyy-MM-dd HH:mm") + "," + CsvQuote(ItemText(li, "Location")));
+		            if (categoryColumn != "") { csv.Append("," + CsvQuote(categoryColumn == "View" ? viewNames[n] : ItemText(li, categoryColumn))); }
+		            if (statusColumn != "") { csv.Append("," + CsvQuote(ItemText(li, statusColumn))); }
 		            if (nbrLists > 1) { csv.Append("," + CsvQuote(listDisplayName[n])); }
 		            csv.Append("\r\n");
 		        }
@@ -120,9 +119,8 @@ namespace AEColorCalendarWebpart
 		    } else {
 		        ics.Append("DTSTART:" + start.ToString("yyyyMMdd'T'HHmmss") + "\r\nDTEND:" + end.ToString("yyyyMMdd'T'HHmmss") + "\r\n");
 		    }
-		    ics.Append("SUMMARY:" + IcalText(ItemText(item[titleColumn])) + "\r\n");
-		    ics.Append("LOCATION:" + IcalText(item.Fields.ContainsField("Location") ? ItemText(item["Location"]) : "") + "\r\n");
-		    ics.Append("DESCRIPTION:" + IcalText(item.Fields.ContainsField(description) ? ItemText(item[description]) : "") + "\r\n");
+		    ics.Append("SUMMARY:" + IcalText(ItemText(item, titleColumn)) + "\r\nLOCATION:" + IcalText(ItemText(item, "Location")) + "\r\n");
+		    ics.Append("DESCRIPTION:" + IcalText(ItemText(item, description)) + "\r\n");
 		    ics.Append("END:VEVENT\r\nEND:VCALENDAR\r\n");
 		    SendFile("text/calendar", "event" + id + ".ics", ics.ToString());
 		}

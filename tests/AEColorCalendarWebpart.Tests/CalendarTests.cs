@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace AEColorCalendarWebpart.Tests
@@ -35,6 +36,103 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Contains("background-color:#EEEEEE", r.Body);
             Assert.Contains("width:100px", r.Body);
             Assert.Contains("height:80px", r.Body);
+        }
+
+        // Job 2
+        [Fact]
+        public void LegendShowsEachCategoryOnItsColorAtTopOrBottom()
+        {
+            string colors = "CategoryColumn=\"Category\" CategoryColors=\"Meeting=#4f81bd,white;Travel=#9bbb59\" ";
+            Response top = PageHost.Get(PageHost.Page("legendtop", March + colors + "CategoryLegend=\"vertical\" LegendPosition=\"top\""));
+            Assert.InRange(top.Body.IndexOf("AECClegend"), 0, top.Body.IndexOf("id=\"cal_cv\""));
+            Assert.Contains("background-color:#4f81bd;color:white'>Meeting</td></tr><tr><td style='padding:2px 6px;background-color:#9bbb59'>Travel</td>", top.Body);
+            Response bottom = PageHost.Get(PageHost.Page("legendbottom", March + colors + "CategoryLegend=\"horizontal\" LegendPosition=\"bottom\""));
+            Assert.True(bottom.Body.IndexOf("AECClegend") > bottom.Body.IndexOf("id=\"cal_cv\""));
+            Assert.Contains(">Meeting</td><td", bottom.Body);
+            Assert.DoesNotContain("AECClegend", PageHost.Get(PageHost.Page("legendnone", March + colors + "CategoryLegend=\"none\"")).Body);
+        }
+
+        // Job 3
+        [Fact]
+        public void SeveralCalendarsAreColoredByCalendarOrderNameOrView()
+        {
+            string calendars = "CalendarStartDate=\"03/01/2030\" ShowTitles=\"true\" StatusColors=\"Calendar=blue;Holidays=red\" ";
+            Response byOrder = PageHost.Get(PageHost.Page("multiorder", calendars + "ListName=\"Holidays;Calendar|Meetings\""));
+            Assert.Contains("border-left:7px solid blue", byOrder.Day(20));
+            Assert.Contains("Holidays", Regex.Match(byOrder.Day(20), "title='([^']*)'").Groups[1].Value);
+            Assert.Contains("border-left:7px solid red", byOrder.Day(5));
+            Assert.DoesNotContain("Trip", byOrder.Day(11));
+            Response byName = PageHost.Get(PageHost.Page("multiname", calendars + "ListName=\"!Holidays;Calendar|Meetings\""));
+            Assert.Contains("border-left:7px solid red", byName.Day(20));
+            Assert.Contains("border-left:7px solid blue", byName.Day(5));
+            Response byView = PageHost.Get(PageHost.Page("multiview", calendars + "ListName=\"Holidays;Calendar|Meetings\" CategoryColumn=\"View\" CategoryColors=\"Meetings=#123456;All Items=#654321\""));
+            Assert.Contains("background-color:#123456", byView.Day(5));
+            Assert.Contains("background-color:#654321", byView.Day(20));
+        }
+
+        static string NextMonth(Response r) { return Regex.Match(r.Body, "__doPostBack\\('cal\\$cv','(V\\d+)'\\)\" style=\"[^\"]*\">&gt;").Groups[1].Value; }
+
+        // Job 4
+        [Fact]
+        public void NextMonthShowsItsEventsAndTheSessionRemembersIt()
+        {
+            Response march = PageHost.Get(PageHost.Page("navigate", March + "Options=\"usesessionstate=1\""));
+            Response april = march.Post("cal$cv", NextMonth(march));
+            Assert.Contains("April 2030", april.Body);
+            Assert.Contains("April review", april.Day(9));
+            Assert.Contains("April 2030", PageHost.Get(march.Url, april.Cookie).Body);
+            Assert.Contains("March 2030", PageHost.Get(march.Url).Body);
+        }
+
+        // Job 5
+        [Fact]
+        public void WeekViewShowsOneWeekAndStepsAWeekAcrossMonthEnds()
+        {
+            Response week = PageHost.Get(PageHost.Page("week", "ListName=\"Calendar\" ShowTitles=\"true\" WeekView=\"true\" CalendarStartDate=\"03/12/2030\" Localization=\"////Woche vom\""));
+            Assert.Equal(7, week.Cells().Count);
+            Assert.Contains("Woche vom 3/10/2030", week.Body);
+            Assert.Contains("Trip", week.Body);
+            Response next = week.Post("cal$cv", NextMonth(week));
+            Assert.Contains("Woche vom 3/17/2030", next.Body);
+            Assert.Contains("Launch", next.Body);
+            Assert.DoesNotContain("Trip", next.Body);
+            for (int i = 0; i < 3; i++) { next = next.Post("cal$cv", NextMonth(next)); }
+            Assert.Contains("Woche vom 4/7/2030", next.Body);
+            Assert.Contains("April review", next.Body);
+            Assert.Equal(7, next.Cells().Count);
+        }
+
+        // Job 6
+        [Fact]
+        public void EventsLinkToTheirDetailsWithTooltipsDayViewAlertsAndTemplates()
+        {
+            Response r = PageHost.Get(PageHost.Page("details", March + "UseDetailsView=\"true\" UseEditView=\"true\" DetailsViewPopup=\"true\" AlertMe=\"true\" " +
+                "TooltipTemplate=\"Where:Location;Time\" OpenDayView=\"true\" DayViewLink=\"/day.aspx?d={date}\" FieldTemplate=\"=at {Location} {Icon/icon}\""));
+            string day5 = r.Day(5);
+            Assert.Contains("/Lists/Calendar/EditForm.aspx?ID=1", day5);
+            Assert.Contains("showModalDialog({url:'/Lists/Calendar/EditForm.aspx?ID=1", day5);
+            Assert.Contains("title='Where:Room 1, east\n9:00 AM-10:30 AM'", day5);
+            Assert.Contains("url:'http://localhost/day.aspx?d=3%2F5%2F2030'", day5);
+            Assert.Contains("SubNew.aspx?List=11111111-2222-3333-4444-555555555555&ID=1", day5);
+            Assert.Contains("at Room 1, east <img src='/_layouts/images/star.png'>", day5);
+
+            Response custom = PageHost.Get(PageHost.Page("detailslink", March + "UseDetailsView=\"true\" DetailViewLink=\"/event.aspx?id={id}&t={title}\" FieldTemplate=\"Location/tiny\""));
+            Assert.Contains("href='/event.aspx?id=1&t=Board meeting'", custom.Day(5));
+            Assert.Contains("height:8px;", custom.Day(5));
+        }
+
+        // Job 7
+        [Fact]
+        public void ToolbarShowsTheLinksThatAreOnWithLocalizedLabels()
+        {
+            Response r = PageHost.Get(PageHost.Page("toolbar", March + "AddNewItem=\"true\" OpenCalendar=\"true\" PrintButton=\"true\" Localization=\"Ganztags/Drucken/Neu/Kalender\""));
+            Assert.Contains("<a class=AECCtoolbar href='/Lists/Calendar/NewForm.aspx'>Neu</a>", r.Body);
+            Assert.Contains("<a class=AECCtoolbar href='/Lists/Calendar/calendar.aspx'>Kalender</a>", r.Body);
+            Assert.Contains("<a class=AECCtoolbar href='javascript:window.print()'>Drucken</a>", r.Body);
+            Response some = PageHost.Get(PageHost.Page("toolbarprint", March + "PrintButton=\"true\""));
+            Assert.Contains(">Print</a>", some.Body);
+            Assert.DoesNotContain("NewForm.aspx'>", some.Body);
+            Assert.DoesNotContain("calendar.aspx'>", some.Body);
         }
     }
 }

@@ -144,8 +144,9 @@ namespace AEColorCalendarWebpart.Tests
             bool started = false;
             foreach (string c in Cells())
             {
-                started |= c.Contains("'>1<");
-                if (started && Regex.IsMatch(c, "AECCdaystyle style='[^']*'[^>]*>" + day + "<")) { return c; }
+                string number = Regex.Match(c, "AECCdaystyle[^>]*>(\\d+)<").Groups[1].Value;
+                started |= number == "1";
+                if (started && number == day.ToString()) { return c; }
             }
             return null;
         }
