@@ -638,14 +638,14 @@ namespace AEColorCalendarWebpart
 			try {
 				// Maps the application's _layouts path to a physical folder, which the next line
 				// adjusts to match the detected SharePoint version.
-				string aPath = HttpContext.Current.Server.MapPath("~\\_layouts");
+				string aPath = HttpContext.Current.Server.MapPath("~/_layouts");
 				// The mapped path contains the "14" folder. For version 15 or 16 it is rewritten
 				// to that version's folder, and other versions keep it unchanged.
 				if (SPVersion == 15) { aPath = aPath.Replace("\\14", "\\15"); } else if (SPVersion == 16) { aPath = aPath.Replace("\\14", "\\16"); }
 				if (trace) { dmp += "<li>Feature Folder=" + aPath; }
 				// Moving up one level from the mapped layouts folder gives the parent folder that
 				// holds Features.
-				int cut = aPath.LastIndexOf("\\");
+				int cut = aPath.LastIndexOfAny(new char[] { '\\', '/' });
 				String filepath = aPath.Substring(0, cut) + "\\Features\\AEColorCalendarWebpart\\License.txt";
 				if (trace) { dmp += "<br>LicFile=" + filepath; }
 				StreamReader sr = new StreamReader(filepath);

@@ -162,7 +162,7 @@ namespace AEColorCalendarWebpart
                 if (elevatedUpdateLogTask == null)
                     elevatedUpdateLogTask = delegate()
                     {
-                    StreamWriter w = new StreamWriter(HttpContext.Current.Server.MapPath("~\\_layouts") + "\\aelog.txt", true);
+                    StreamWriter w = new StreamWriter(HttpContext.Current.Server.MapPath("~/_layouts") + "\\aelog.txt", true);
                     // Each line is appended with the date and time before the message.
                     w.WriteLine(DateTime.Today.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":" + message);
                     w.Flush();
