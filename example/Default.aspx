@@ -31,9 +31,12 @@
         base.OnInit(e);
         if (Request.QueryString["edit"] == "1")
         {
-            // as an EditorZone would: the editor part of the web part, with WebPartToEdit set
+            // as an EditorZone would: the editor part of the web part, with WebPartToEdit and its zone set
+            // (Mono keeps them in private fields)
             editor = cal.CreateEditorParts()[0];
-            typeof(EditorPart).GetField("webPartToEdit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(editor, cal);
+            System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            typeof(EditorPart).GetField("webPartToEdit", flags).SetValue(editor, cal);
+            typeof(EditorPart).GetField("zone", flags).SetValue(editor, editorHolder);
             editorHolder.Controls.Add(editor);
         }
     }

@@ -39,12 +39,12 @@ namespace AEColorCalendarWebpart.Tests
             }
         }
 
-        // A page holding the web part with these tag attributes; its URL.
-        public static string Page(string name, string attributes)
+        // A page holding the web part with these tag attributes (and this code in its script); its URL.
+        public static string Page(string name, string attributes, string code = "")
         {
             string aspx = File.ReadAllText(Path.Combine(here, "Default.aspx")), dir = Instance == null ? "" : AppDir;
             aspx = Regex.Replace(aspx, "<ae:AEColorCalendar ID=\"cal\" runat=\"server\"[^>]*/>", "<ae:AEColorCalendar ID=\"cal\" runat=\"server\" " + attributes.Replace("$", "$$") + " />");
-            File.WriteAllText(Path.Combine(dir, name + ".aspx"), aspx);
+            File.WriteAllText(Path.Combine(dir, name + ".aspx"), aspx.Replace("</script>", code + "</script>"));
             return name + ".aspx";
         }
 
@@ -60,7 +60,6 @@ namespace AEColorCalendarWebpart.Tests
             HttpRuntime.ProcessRequest(wr);
             wr.Done.WaitOne(60000);
             output.Flush();
-            File.WriteAllText("/tmp/last.html", output.ToString());
             return new Response { Url = url, Status = wr.Status, Headers = wr.Headers.ToArray(), Body = output.ToString(), Cookie = wr.Cookie ?? cookie };
         }
 

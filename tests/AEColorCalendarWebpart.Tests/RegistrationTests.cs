@@ -1,0 +1,35 @@
+using System;
+using Xunit;
+
+namespace AEColorCalendarWebpart.Tests
+{
+    public class RegistrationTests
+    {
+        const string March = "ListName=\"Calendar\" CalendarStartDate=\"03/01/2030\" ShowTitles=\"true\" ";
+
+        // Job 12
+        [Fact]
+        public void FutureEventsOfferRegistrationUntilSoldOutOrRegistered()
+        {
+            Response r = PageHost.Get(PageHost.Page("register", March + "FieldTemplate=\"Capacity\" " +
+                "Options=\"registerlink=/Lists/AEAttendees/NewForm.aspx?EventID={id}&EventDate={ed};soldout=Sold out\""));
+            Assert.Contains("url:'/Lists/AEAttendees/NewForm.aspx?EventID=22&EventDate=03/22/2030&seats=5'", r.Day(22));
+            Assert.Contains("Sold out", r.Day(28));
+            Assert.DoesNotContain(">Register<", r.Day(28));
+            Assert.DoesNotContain(">Register<", r.Day(29));
+            Assert.DoesNotContain("Sold out", r.Day(29));
+        }
+
+        // Job 14
+        [Fact]
+        public void TraceShowsUnderTheCalendarAndErrorsAbove()
+        {
+            Response r = PageHost.Get(PageHost.Page("trace", March + "FieldTemplate=\"Nonexistent\" Options=\"trace=1\""));
+            int calendar = r.Body.IndexOf("id=\"cal_cv\"");
+            Assert.InRange(r.Body.IndexOf("'Additional' Columns Error:<b>Nonexistent</b>"), 0, calendar);
+            Assert.True(r.Body.IndexOf("<ul class=AECCtrace>") > calendar);
+            Assert.Contains("<li><b>ID 1</b>", r.Body);
+            Assert.DoesNotContain("AECCtrace", PageHost.Get(PageHost.Page("notrace", March)).Body);
+        }
+    }
+}
