@@ -89,7 +89,6 @@ namespace AEColorCalendarWebpart
 		    tinyBoxHeight = int.Parse(Option("tinyboxheight", "8")); capacity = int.Parse(Option("capacity", "-1"));
 
 		    listFilter = _ListName.StartsWith("!");
-		    calendarColorCode = _ListName.Contains(";") && statusColumn == "" && statNames.Count > 0;
 		    staPassed = HttpContext.Current.Request.QueryString["status"] ?? "";
 		    statsPassed = staPassed.Split('|');
 		    try { SPVersion = SPFarm.Local.BuildVersion.Major; } catch { SPVersion = 14; }
@@ -111,6 +110,7 @@ namespace AEColorCalendarWebpart
 
 		    string[] names = (HttpContext.Current.Request.QueryString["list"] ?? _ListName).TrimStart('!').Split(';');
 		    nbrLists = names.Length;
+		    calendarColorCode = nbrLists > 1 && statusColumn == "" && statNames.Count > 0;
 		    calendarNames = new string[nbrLists]; viewNames = new string[nbrLists]; listDisplayName = new string[nbrLists];
 		    listGuid = new Guid[nbrLists]; calendarUrl = new string[nbrLists]; detailsViewURL = new string[nbrLists];
 		    lists = new SPList[nbrLists]; listItems = new SPListItemCollection[nbrLists];
@@ -131,6 +131,9 @@ namespace AEColorCalendarWebpart
 		    hasAllDayField = myList.Fields.ContainsField("fAllDayEvent");
 		    hasColorColumn = myList.Fields.ContainsField("Color");
 		    isExternalList = myList.Fields.ContainsField("BdcIdentity");
+		    foreach (string column in new string[] { categoryColumn, statusColumn }) {
+		        if (column != "" && column != "View" && !column.Contains(":") && !myList.Fields.ContainsField(column)) { lit += "<br>Column '" + column + "' not found in " + myList.Title; }
+		    }
 		}
 
 		private static void SetColors(TableItemStyle style, string colors) {

@@ -38,6 +38,21 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Contains("height:80px", r.Body);
         }
 
+        [Fact]
+        public void HiddenDaysAndMissingListsOrColumnsAreLeftOut()
+        {
+            Assert.Equal(30, PageHost.Get(PageHost.Page("noweekend", March + "HideWeekend=\"true\"")).Cells().Count);
+            Assert.Equal(36, PageHost.Get(PageHost.Page("nosunday", March + "HideSunday=\"true\"")).Cells().Count);
+            Assert.Equal(31, PageHost.Get(PageHost.Page("noothers", March + "HideOtherMonths=\"true\"")).Cells().Count);
+            Response missing = PageHost.Get(PageHost.Page("missing", March.Replace("\"Calendar\"", "\"Calendar|Nope;Gone\"") + "CategoryColumn=\"Kind\""));
+            Assert.Equal(200, missing.Status);
+            Assert.Contains("The view 'Nope' does not exist.", missing.Body);
+            Assert.Contains("List 'Gone' does not exist", missing.Body);
+            Response column = PageHost.Get(PageHost.Page("nocolumn", March + "CategoryColumn=\"Kind\""));
+            Assert.Contains("Column 'Kind' not found in Calendar", column.Body);
+            Assert.Contains("Board meeting", column.Body);
+        }
+
         // Job 2
         [Fact]
         public void LegendShowsEachCategoryOnItsColorAtTopOrBottom()
