@@ -91,7 +91,7 @@ namespace AEColorCalendarWebpart
 		    listFilter = _ListName.StartsWith("!");
 		    staPassed = HttpContext.Current.Request.QueryString["status"] ?? "";
 		    statsPassed = staPassed.Split('|');
-		    try { SPVersion = SPFarm.Local.BuildVersion.Major; } catch { SPVersion = 14; }
+		    SPVersion = SPFarm.Local.BuildVersion.Major;
 		    SP2010 = SPVersion >= 14;
 		    if (SPVersion >= 15) { layoutsPath = "/_layouts/15/"; }
 		    siteNow = DateTime.Now; siteToday = DateTime.Today;
