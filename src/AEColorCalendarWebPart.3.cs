@@ -27,6 +27,11 @@ namespace AEColorCalendarWebpart
 		    return fallback;
 		}
 
+		// Days from the first day of the week to d.
+		private static int DaysIntoWeek(DateTime d) {
+		    return ((int)d.DayOfWeek - (int)CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek + 7) % 7;
+		}
+
 		private bool OptionOn(string name) {
 		    string v = Option(name, "").ToLower();
 		    return v == "1" || v == "true";
@@ -95,7 +100,7 @@ namespace AEColorCalendarWebpart
 		    SP2010 = SPVersion >= 14;
 		    if (SPVersion >= 15) { layoutsPath = "/_layouts/15/"; }
 		    siteNow = DateTime.Now; siteToday = DateTime.Today;
-		    backToFirstDayOfWeek = -(((int)siteToday.DayOfWeek - (int)CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek + 7) % 7);
+		    backToFirstDayOfWeek = -DaysIntoWeek(siteToday);
 		}
 
 		// The web and the lists; a missing one leaves its message in lit.
@@ -183,7 +188,7 @@ namespace AEColorCalendarWebpart
 		        else if (useSessionState && HttpContext.Current.Session["year"] != null) { d = new DateTime((int)HttpContext.Current.Session["year"], (int)HttpContext.Current.Session["month"], 1); }
 		        else if (_CalendarStartDate != "") { d = DateTime.ParseExact(_CalendarStartDate, new string[] { "MM/dd/yy", "M/d/yy", "MM/dd/yyyy", "M/d/yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None); }
 		        cv.VisibleDate = d;
-		        tboxCurDate.Value = weekView ? d.AddDays(-(((int)d.DayOfWeek - (int)CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek + 7) % 7)).ToShortDateString() : d.ToShortDateString();
+		        tboxCurDate.Value = weekView ? d.AddDays(-DaysIntoWeek(d)).ToShortDateString() : d.ToShortDateString();
 		    }
 		    calendarDate = cv.VisibleDate == DateTime.MinValue ? siteToday : cv.VisibleDate;
 		    if (weekView) { cv.Caption = localeString[4] + " " + tboxCurDate.Value; }
@@ -209,7 +214,7 @@ namespace AEColorCalendarWebpart
 		// Events of the visible grid, within each list's view query.
 		private void LoadItems() {
 		    DateTime first = new DateTime(calendarDate.Year, calendarDate.Month, 1);
-		    int offset = ((int)first.DayOfWeek - (int)CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek + 7) % 7;
+		    int offset = DaysIntoWeek(first);
 		    DateTime gridStart = first.AddDays(offset == 0 ? -7 : -offset);
 		    string range = "<And><Geq><FieldRef Name='" + endTimeField + "'/><Value Type='DateTime'>" + SPUtility.CreateISO8601DateTimeFromSystemDateTime(gridStart) +
 		        "</Value></Geq><Leq><FieldRef Name='" + startTimeField + "'/><Value Type='DateTime'>" + SPUtility.CreateISO8601DateTimeFromSystemDateTime(gridStart.AddDays(41)) + "</Value></Leq></And>";
