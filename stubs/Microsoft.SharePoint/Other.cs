@@ -2,6 +2,7 @@
 // and the filter connection types that the web part calls.
 using System;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Web;
 using System.Xml.Linq;
@@ -15,9 +16,9 @@ namespace Microsoft.SharePoint.Administration
         SPFarm(XElement e) { xml = e; }
 
         public static SPFarm Local { get { XElement f = SiteFile.Root.Element("farm"); return f == null ? null : new SPFarm(f); } }
-        public Guid Id { get { return new Guid(SiteFile.Attr(xml, "id", Guid.Empty.ToString())); } }
-        public ReadOnlyCollection<string> Servers { get { return Enumerable.Range(1, int.Parse(SiteFile.Attr(xml, "servers", "0"))).Select(i => "server" + i).ToList().AsReadOnly(); } }
-        public Version BuildVersion { get { return new Version(SiteFile.Attr(xml, "version", "14.0.0.0")); } }
+        public Guid Id { get { return new Guid(SiteFile.Attr(xml, "id")); } }
+        public ReadOnlyCollection<string> Servers { get { return Enumerable.Range(1, int.Parse(SiteFile.Attr(xml, "servers"))).Select(i => "server" + i).ToList().AsReadOnly(); } }
+        public Version BuildVersion { get { return new Version(SiteFile.Attr(xml, "version")); } }
     }
 }
 
@@ -25,7 +26,7 @@ namespace Microsoft.SharePoint.Utilities
 {
     public static class SPUtility
     {
-        public static string CreateISO8601DateTimeFromSystemDateTime(DateTime dtValue) { return dtValue.ToString("yyyy-MM-ddTHH:mm:ssZ"); }
+        public static string CreateISO8601DateTimeFromSystemDateTime(DateTime dtValue) { return dtValue.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture); }
     }
 
     public static class SPHttpUtility
@@ -37,13 +38,12 @@ namespace Microsoft.SharePoint.Utilities
 namespace Microsoft.SharePoint.WebPartPages
 {
     [Flags]
-    public enum ConsumerParameterCapabilities { None = 0, SupportsSingleValue = 1, SupportsMultipleValues = 2, SupportsAllValue = 4, SupportsEmptyValue = 8 }
+    public enum ConsumerParameterCapabilities { SupportsMultipleValues = 2, SupportsAllValue = 4, SupportsEmptyValue = 8 }
 
+    // A parameter the consumer offers its provider; no provider here reads it.
     public class ConsumerParameter
     {
-        public ConsumerParameter(string name, ConsumerParameterCapabilities capabilities) { Name = name; Capabilities = capabilities; }
-        public string Name { get; private set; }
-        public ConsumerParameterCapabilities Capabilities { get; private set; }
+        public ConsumerParameter(string name, ConsumerParameterCapabilities capabilities) { }
     }
 
     // What a filter provider web part hands its consumers.

@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public enum SPFieldType { Invalid, Integer, Text, Note, DateTime, Counter, Choice, Lookup, Boolean, Number, Currency, URL, Computed, Calculated, Attachments, User, Recurrence, AllDayEvent, MultiChoice, Guid }
+    public enum SPFieldType { Text, Note, DateTime, Counter, Choice, Lookup, Boolean, Number, URL, Calculated, User, Recurrence, AllDayEvent }
 
     public class SPListCollection
     {
@@ -111,9 +111,9 @@ namespace Microsoft.SharePoint
             switch (Type)
             {
                 case SPFieldType.DateTime: return s == "" ? DateTime.MinValue : DateTime.Parse(s, CultureInfo.InvariantCulture);
-                case SPFieldType.Boolean: case SPFieldType.AllDayEvent: case SPFieldType.Recurrence: case SPFieldType.Attachments: return s == "1" || s.ToLower() == "true";
-                case SPFieldType.Integer: case SPFieldType.Counter: return s == "" ? 0 : int.Parse(s);
-                case SPFieldType.Number: case SPFieldType.Currency: return s == "" ? 0.0 : double.Parse(s, CultureInfo.InvariantCulture);
+                case SPFieldType.Boolean: case SPFieldType.AllDayEvent: case SPFieldType.Recurrence: return s == "1" || s.ToLower() == "true";
+                case SPFieldType.Counter: return s == "" ? 0 : int.Parse(s);
+                case SPFieldType.Number: return s == "" ? 0.0 : double.Parse(s, CultureInfo.InvariantCulture);
                 default: return s;
             }
         }
@@ -186,7 +186,7 @@ namespace Microsoft.SharePoint
         public string Query { get; set; }
     }
 
-    // Evaluates And, Or, Eq, Geq, Leq, Lt and Gt on Text, Integer (with <UserID/>), lookup ids and
+    // Evaluates And, Or, Eq, Geq, Leq, Lt and Gt on Text (ignoring case), Integer (with <UserID/>), lookup ids and
     // DateTime (date only unless IncludeTimeValue='TRUE').
     internal static class Caml
     {
@@ -215,7 +215,7 @@ namespace Microsoft.SharePoint
                 XElement uid = value.Element("UserID");
                 c = int.Parse(s).CompareTo(uid != null ? (SPContext.Current.Web.CurrentUser == null ? -1 : SPContext.Current.Web.CurrentUser.ID) : int.Parse(value.Value));
             }
-            else { c = string.CompareOrdinal(s, value.Value); }
+            else { c = string.Compare(s, value.Value, StringComparison.OrdinalIgnoreCase); }
             switch (e.Name.LocalName)
             {
                 case "Eq": return c == 0;

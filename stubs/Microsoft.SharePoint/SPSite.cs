@@ -78,12 +78,11 @@ namespace Microsoft.SharePoint
             return new SPWeb(w);
         }
 
-        // A web given by its URL relative to the site, or by its title.
+        // A web given by its URL relative to the site.
         public SPWeb OpenWeb(string strUrl)
         {
             string root = SiteFile.Attr(SiteFile.Root.Elements("web").First(), "url").TrimEnd('/');
-            XElement w = SiteFile.Root.Elements("web").FirstOrDefault(e => SiteFile.Attr(e, "url").TrimEnd('/').Equals(root + "/" + strUrl.Trim('/'), StringComparison.OrdinalIgnoreCase)
-                || SiteFile.Attr(e, "title") == strUrl);
+            XElement w = SiteFile.Root.Elements("web").FirstOrDefault(e => SiteFile.Attr(e, "url").TrimEnd('/').Equals(root + "/" + strUrl.Trim('/'), StringComparison.OrdinalIgnoreCase));
             if (w == null) { throw new FileNotFoundException("There is no Web named \"" + strUrl + "\"."); }
             return new SPWeb(w);
         }
@@ -105,8 +104,7 @@ namespace Microsoft.SharePoint
         }
 
         public string Url { get { return SiteFile.Attr(xml, "url").TrimEnd('/'); } }
-        public string Title { get { return SiteFile.Attr(xml, "title"); } }
-        public uint Language { get { return uint.Parse(SiteFile.Attr(xml, "language", "1033")); } }
+        public uint Language { get { return uint.Parse(SiteFile.Attr(xml, "language")); } }
         public SPUser CurrentUser { get; private set; }
         public SPListCollection Lists { get; private set; }
         public SPGroupCollection SiteGroups { get; private set; }
@@ -127,21 +125,18 @@ namespace Microsoft.SharePoint
 
     public class SPUser
     {
-        internal SPUser(XElement e) { ID = int.Parse(SiteFile.Attr(e, "id")); Name = SiteFile.Attr(e, "name"); LoginName = SiteFile.Attr(e, "login"); }
+        internal SPUser(XElement e) { ID = int.Parse(SiteFile.Attr(e, "id")); }
         public int ID { get; private set; }
-        public string Name { get; private set; }
-        public string LoginName { get; private set; }
     }
 
     public class SPGroup
     {
         internal SPGroup(XElement e)
         {
-            ID = int.Parse(SiteFile.Attr(e, "id")); Name = SiteFile.Attr(e, "name");
+            ID = int.Parse(SiteFile.Attr(e, "id"));
             Members = SiteFile.Attr(e, "members").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
         }
         public int ID { get; private set; }
-        public string Name { get; private set; }
         internal List<int> Members { get; private set; }
     }
 
@@ -161,11 +156,11 @@ namespace Microsoft.SharePoint
     // "3;#Alice;#5;#Members": users and groups by lookup id.
     public class SPFieldUserValue
     {
-        internal SPFieldUserValue(SPWeb web, int id, string value) { LookupId = id; LookupValue = value; User = web.GetUser(id); }
+        readonly string lookupValue;
+        internal SPFieldUserValue(SPWeb web, int id, string value) { LookupId = id; lookupValue = value; User = web.GetUser(id); }
         public int LookupId { get; private set; }
-        public string LookupValue { get; private set; }
         public SPUser User { get; private set; }
-        public override string ToString() { return LookupId + ";#" + LookupValue; }
+        public override string ToString() { return LookupId + ";#" + lookupValue; }
     }
 
     public class SPFieldUserValueCollection : List<SPFieldUserValue>

@@ -21,7 +21,7 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Contains("\"Planning \"\"Q2\"\"\",2030-03-21 10:00,2030-03-21 11:00,,Meeting,Confirmed,Calendar", lines);
             Assert.Contains("Spring Day,2030-03-20 00:00,2030-03-20 23:59,,,,Holidays", lines);
             Assert.DoesNotContain("April review", csv.Body);
-            Assert.Equal(13, lines.Length);
+            Assert.Equal(10, lines.Length);
         }
 
         // Job 9

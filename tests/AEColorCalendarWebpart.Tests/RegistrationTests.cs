@@ -11,9 +11,9 @@ namespace AEColorCalendarWebpart.Tests
         [Fact]
         public void FutureEventsOfferRegistrationUntilSoldOutOrRegistered()
         {
-            Response r = PageHost.Get(PageHost.Page("register", March + "FieldTemplate=\"Capacity\" " +
+            Response r = PageHost.Get(PageHost.Page("register", March.Replace("2030", "2099") + "FieldTemplate=\"Capacity\" " +
                 "Options=\"registerlink=/Lists/AEAttendees/NewForm.aspx?EventID={id}&EventDate={ed};soldout=Sold out\""));
-            Assert.Contains("url:'/Lists/AEAttendees/NewForm.aspx?EventID=22&EventDate=03/22/2030&seats=5'", r.Day(22));
+            Assert.Contains("url:'/Lists/AEAttendees/NewForm.aspx?EventID=22&EventDate=03/22/2099&seats=5'", r.Day(22));
             Assert.Contains("Sold out", r.Day(28));
             Assert.DoesNotContain(">Register<", r.Day(28));
             Assert.DoesNotContain(">Register<", r.Day(29));
