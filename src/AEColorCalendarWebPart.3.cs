@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -254,7 +255,15 @@ namespace AEColorCalendarWebpart
 		    if (_OpenCalendar) { toolbar += "<a class=AECCtoolbar href='" + calendarURL + "'>" + localeString[3] + "</a> "; }
 		    if (_PrintButton) { toolbar += "<a class=AECCtoolbar href='javascript:window.print()'>" + localeString[1] + "</a> "; }
 		    if (toolbar != "") { writer.Write("<div class=AECCtoolbar>" + toolbar + "</div>"); }
-		    writer.Write(children.ToString());
+		    string calendar = children.ToString();
+		    foreach (DayOfWeek d in Enum.GetValues(typeof(DayOfWeek))) {
+		        // the day names of the days whose cells cv_DayRender hides
+		        bool weekend = customWeekend ? d == DayOfWeek.Friday || d == DayOfWeek.Saturday : d == DayOfWeek.Saturday || d == DayOfWeek.Sunday;
+		        if ((hideSunday && d == DayOfWeek.Sunday) || (hideWeekend && weekend)) {
+		            calendar = Regex.Replace(calendar, "<th abbr=\"" + Regex.Escape(CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(d)) + "\".*?</th>", "");
+		        }
+		    }
+		    writer.Write(calendar);
 		    if (legendPosition == legendposition.bottom) { RenderLegend(writer); }
 		    writer.Write("</div>");
 		    if (trace || detailTrace) { writer.Write("<ul class=AECCtrace>" + dmp + "</ul>"); }

@@ -38,11 +38,20 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Contains("height:80px", r.Body);
         }
 
+        static string DayNames(Response r) { return string.Join(" ", Regex.Matches(r.Body, "<th abbr=\"(\\w+)\"").Cast<Match>().Select(m => m.Groups[1].Value)); }
+
         [Fact]
         public void HiddenDaysAndMissingListsOrColumnsAreLeftOut()
         {
-            Assert.Equal(30, PageHost.Get(PageHost.Page("noweekend", March + "HideWeekend=\"true\"")).Cells().Count);
-            Assert.Equal(36, PageHost.Get(PageHost.Page("nosunday", March + "HideSunday=\"true\"")).Cells().Count);
+            Response noWeekend = PageHost.Get(PageHost.Page("noweekend", March + "HideWeekend=\"true\""));
+            Assert.Equal(30, noWeekend.Cells().Count);
+            Assert.Equal("Monday Tuesday Wednesday Thursday Friday", DayNames(noWeekend));
+            Response noSunday = PageHost.Get(PageHost.Page("nosunday", March + "HideSunday=\"true\""));
+            Assert.Equal(36, noSunday.Cells().Count);
+            Assert.Equal("Monday Tuesday Wednesday Thursday Friday Saturday", DayNames(noSunday));
+            Response noFriSat = PageHost.Get(PageHost.Page("nofrisat", March + "HideWeekend=\"true\" Options=\"weekendstyle=#eeeeee\""));
+            Assert.Equal(30, noFriSat.Cells().Count);
+            Assert.Equal("Sunday Monday Tuesday Wednesday Thursday", DayNames(noFriSat));
             Assert.Equal(31, PageHost.Get(PageHost.Page("noothers", March + "HideOtherMonths=\"true\"")).Cells().Count);
             Response missing = PageHost.Get(PageHost.Page("missing", March.Replace("\"Calendar\"", "\"Calendar|Nope;Gone\"") + "CategoryColumn=\"Kind\""));
             Assert.Equal(200, missing.Status);
