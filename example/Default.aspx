@@ -2,6 +2,8 @@
 <%@ Register Assembly="AEColorCalendarWebpart" Namespace="AEColorCalendarWebpart" TagPrefix="ae" %>
 <%@ Import Namespace="System.Collections.ObjectModel" %>
 <%@ Import Namespace="System.ComponentModel" %>
+<%@ Import Namespace="System.Globalization" %>
+<%@ Import Namespace="System.IO" %>
 <%@ Import Namespace="System.Web.UI.WebControls.WebParts" %>
 <%@ Import Namespace="Microsoft.SharePoint.WebPartPages" %>
 <script runat="server">
@@ -26,9 +28,21 @@
 
     EditorPart editor;
 
+    // As SharePoint's personalisation would, the page keeps the web part's InstallDate and LicenseKey
+    // between visits: one "Name=Value" line each in App_Data/<page file name>.personalization.
+    string PersonalizationFile { get { return Server.MapPath("~/App_Data/" + Path.GetFileName(Request.FilePath) + ".personalization"); } }
+
     protected override void OnInit(EventArgs e)
     {
         base.OnInit(e);
+        if (File.Exists(PersonalizationFile))
+        {
+            foreach (string line in File.ReadAllLines(PersonalizationFile))
+            {
+                if (line.StartsWith("InstallDate=")) { cal.InstallDate = DateTime.ParseExact(line.Substring(12), "yyyy-MM-dd", CultureInfo.InvariantCulture); }
+                if (line.StartsWith("LicenseKey=")) { cal.LicenseKey = line.Substring(11); }
+            }
+        }
         if (Request.QueryString["edit"] == "1")
         {
             // as an EditorZone would: the editor part of the web part, with WebPartToEdit and its zone set
@@ -62,6 +76,12 @@
         {
             if (IsPostBack) { editor.ApplyChanges(); } else { editor.SyncChanges(); }
         }
+    }
+
+    protected override void Render(HtmlTextWriter writer)
+    {
+        base.Render(writer);
+        File.WriteAllLines(PersonalizationFile, new string[] { "InstallDate=" + cal.InstallDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "LicenseKey=" + cal.LicenseKey });
     }
 </script>
 <!DOCTYPE html>

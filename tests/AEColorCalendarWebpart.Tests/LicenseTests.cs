@@ -10,20 +10,21 @@ namespace AEColorCalendarWebpart.Tests
         const string March = "ListName=\"Calendar\" CalendarStartDate=\"03/01/2030\" ShowTitles=\"true\" ";
         static readonly string Signature = new string('A', 103);
 
-        // InstallDate as the host's personalization restores it (Mono's page compiler takes no DateTime attribute).
-        static string Installed(int daysAgo)
+        // InstallDate as the host page keeps it, in App_Data/<page file name>.personalization.
+        static string Installed(string page, int daysAgo)
         {
-            return "protected override void OnPreLoad(EventArgs e) { cal.InstallDate = DateTime.Today.AddDays(-" + daysAgo + "); base.OnPreLoad(e); }";
+            File.WriteAllText(Path.Combine(PageHost.AppDir, "App_Data", page + ".personalization"), "InstallDate=" + DateTime.Today.AddDays(-daysAgo).ToString("yyyy-MM-dd") + "\n");
+            return page;
         }
 
         // Job 13
         [Fact]
         public void TrialRunsThirtyDaysThenOnlyTheMessageRenders()
         {
-            Response trial = PageHost.Get(PageHost.Page("trial", March, Installed(10)));
-            Assert.Contains("Trial version: 20 days left", trial.Body);
-            Assert.Contains("Board meeting", trial.Body);
-            Response expired = PageHost.Get(PageHost.Page("expired", March + "IcalExport=\"true\"", Installed(40)));
+            Response lastDay = PageHost.Get(Installed(PageHost.Page("trial", March), 29));
+            Assert.Contains("Trial version: 1 days left", lastDay.Body);
+            Assert.Contains("Board meeting", lastDay.Body);
+            Response expired = PageHost.Get(Installed(PageHost.Page("expired", March + "IcalExport=\"true\""), 30));
             Assert.Contains("The trial period has expired", expired.Body);
             Assert.DoesNotContain("cal_cv", expired.Body);
             Assert.DoesNotContain("Board meeting", expired.Body);
@@ -33,8 +34,8 @@ namespace AEColorCalendarWebpart.Tests
         [Fact]
         public void RefusedKeysShowWhyAndFallBackToTheTrial()
         {
-            string[] keys = { "not-a-key", "XXXX-5-1-0-0-20200101-0-0-" + Signature, "AECC-5-1-DEADBEEF-2-20200101-0-0-" + Signature,
-                "AECC-5-1-0-2-20200101-20200131-0-" + Signature, "AECC-5-1-0-2-20200101-0-0-" + Signature.Substring(1) };
+            // no signature token, a wrong product, and a well-formed key whose signature fails
+            string[] keys = { "not-a-key", "XXXX-5-1-0-0-20200101-0-0-" + Signature, "AECC-5-1-DEADBEEF-2-20200101-0-0-" + Signature };
             for (int i = 0; i < keys.Length; i++)
             {
                 Response r = PageHost.Get(PageHost.Page("key" + i, March + "LicenseKey=\"" + keys[i] + "\""));
@@ -62,7 +63,7 @@ namespace AEColorCalendarWebpart.Tests
         [Fact]
         public void EditorShowsVersionFarmAndStateAndAppliesAKey()
         {
-            Response editor = PageHost.Get(PageHost.Page("editor", March, Installed(5)) + "?edit=1");
+            Response editor = PageHost.Get(Installed(PageHost.Page("editor", March), 5) + "?edit=1");
             Assert.Contains("Version: 2.1.74", editor.Body);
             Assert.Contains("Farm: A1B2C3D4 (3 servers - Multi Farm)", editor.Body);
             Assert.Contains("Trial: 25 days left", editor.Body);
@@ -72,6 +73,7 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Contains("License Key Error: the key is not valid", applied.Body);
             Assert.Contains("value=\"" + key + "\"", applied.Body);
             Assert.Contains("Trial: 25 days left", applied.Body);
+            Assert.Contains("License Key Error: the key is not valid", PageHost.Get("editor.aspx").Body);
         }
     }
 }

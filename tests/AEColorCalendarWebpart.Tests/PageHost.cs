@@ -39,12 +39,12 @@ namespace AEColorCalendarWebpart.Tests
             }
         }
 
-        // A page holding the web part with these tag attributes (and this code in its script); its URL.
-        public static string Page(string name, string attributes, string code = "")
+        // A page holding the web part with these tag attributes; its URL.
+        public static string Page(string name, string attributes)
         {
             string aspx = File.ReadAllText(Path.Combine(here, "Default.aspx")), dir = Instance == null ? "" : AppDir;
             aspx = Regex.Replace(aspx, "<ae:AEColorCalendar ID=\"cal\" runat=\"server\"[^>]*/>", "<ae:AEColorCalendar ID=\"cal\" runat=\"server\" " + attributes.Replace("$", "$$") + " />");
-            File.WriteAllText(Path.Combine(dir, name + ".aspx"), aspx.Replace("</script>", code + "</script>"));
+            File.WriteAllText(Path.Combine(dir, name + ".aspx"), aspx);
             return name + ".aspx";
         }
 
