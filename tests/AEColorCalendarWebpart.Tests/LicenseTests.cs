@@ -13,7 +13,7 @@ namespace AEColorCalendarWebpart.Tests
         // InstallDate as the host page keeps it, in App_Data/<page file name>.personalization.
         static string Installed(string page, int daysAgo)
         {
-            File.WriteAllText(Path.Combine(PageHost.AppDir, "App_Data", page + ".personalization"), "InstallDate=" + DateTime.Today.AddDays(-daysAgo).ToString("yyyy-MM-dd") + "\n");
+            File.WriteAllText(Path.Combine(PageHost.AppDir, "App_Data", page + ".personalization"), "InstallDate=" + DateTime.Today.AddDays(-daysAgo).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "\n");
             return page;
         }
 
