@@ -312,44 +312,6 @@ namespace AEColorCalendarWebpart
 		                                }	// else blank audience field - show to everyone
 		                            }	// audience filtering
 
-		                            itemCount++;
-
-		                            // limit number of items per day
-		                            if (itemsPerDay > 0 && itemCount > (itemsPerDay)) {
-		                                step = 5;
-		                                DateTime thisDay = new DateTime(itemStart.Year, itemStart.Month, itemStart.Day);
-		                                string slink = thisDay.ToString("d");
-
-		                                if (dashDateSeparator) {
-		                                    slink = slink.Replace("/", "-");
-		                                } else {
-		                                    slink = slink.Replace("/", "%2F");
-		                                }
-
-		                                string lnk = calendarURL + "?CalendarDate=" + slink + "&CalendarPeriod=" + morePeriod;
-
-		                                string dgd = ""; string dgd1 = "";
-		                                if (SP2010) {
-		                                    dgd = " onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + lnk + "', title:'Calendar'" +
-																	   moreMaximized + "})}tdql1();\"";
-		                                    dgd1 = "#";
-		                                } else { dgd = ""; dgd1 = lnk; }
-
-		                                if (moreExpand) {
-		                                    if (!moreexpand) {
-		                                        string mx = day.Date.Month.ToString() + day.Date.Day.ToString();
-		                                        calsp = calsp + "<a class=AECCshowmore href='javascript:moreExpand(" + mx +
-															   ");'><img id='aeccExpandButton" + mx + "' border=0 src='/_layouts/images/expandbttn.gif' title='expand/collapse'> " + showMore + "</a><div id='aeccMoreExpand" + mx + "' style='display:none'>";
-		                                    }
-
-		                                    moreexpand = true;
-		                                } else {
-		                                    calsp = calsp + "<a class=AECCshowmore href='" + dgd1 + "'" + dgd +
-																	 ">" + showMore + "</a>";
-		                                    break;
-		                                }
-		                            }
-
 		                            step = 6;
 		                            if (!isExternalList) { listID = int.Parse( li["ID"].ToString() ); }
 		                            if (li[titleColumn] != null) {
@@ -511,7 +473,7 @@ namespace AEColorCalendarWebpart
 		                                        s2 = s2 + ";background-color:" + (string)catColors[cati];
 		                                        boxcolor = (string)catFontColors[cati];
 		                                    } else if (hasColorColumn && li["Color"] != null) {
-		                                        s2 = s2 + ";background-color:" + li["Color"].ToString();
+		                                        s2 = s2 + ";background-color:" + SPHttpUtility.HtmlEncode(li["Color"].ToString());
 		                                    } else if (!string.IsNullOrEmpty(defaultCategoryColor)) {
 		                                        s2 = s2 + ";background-color:" + defaultCategoryColor;
 		                                        boxcolor = defaultCategoryFontColor;
@@ -631,6 +593,45 @@ namespace AEColorCalendarWebpart
 		                                if (trace) dmp += "<br>Status Error:" + st1.Message;
 		                            }
 
+		                            itemCount++;
+
+		                            // limit number of items per day
+		                            if (itemsPerDay > 0 && itemCount > (itemsPerDay)) {
+		                                step = 5;
+		                                DateTime thisDay = new DateTime(itemStart.Year, itemStart.Month, itemStart.Day);
+		                                string slink = thisDay.ToString("d");
+
+		                                if (dashDateSeparator) {
+		                                    slink = slink.Replace("/", "-");
+		                                } else {
+		                                    slink = slink.Replace("/", "%2F");
+		                                }
+
+		                                string lnk = calendarURL + "?CalendarDate=" + slink + "&CalendarPeriod=" + morePeriod;
+
+		                                string dgd = ""; string dgd1 = "";
+		                                if (SP2010) {
+		                                    dgd = " onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + lnk + "', title:'Calendar'" +
+																	   moreMaximized + "})}tdql1();\"";
+		                                    dgd1 = "#";
+		                                } else { dgd = ""; dgd1 = lnk; }
+
+		                                if (moreExpand) {
+		                                    if (!moreexpand) {
+		                                        string mx = day.Date.Month.ToString() + day.Date.Day.ToString();
+		                                        calsp = calsp + "<a class=AECCshowmore href='javascript:moreExpand(" + mx +
+															   ");'><img id='aeccExpandButton" + mx + "' border=0 src='/_layouts/images/expandbttn.gif' title='expand/collapse'> " + showMore + "</a><div id='aeccMoreExpand" + mx + "' style='display:none'>";
+		                                    }
+
+		                                    moreexpand = true;
+		                                } else {
+		                                    calsp = calsp + "<a class=AECCshowmore href='" + dgd1 + "'" + dgd +
+																	 ">" + showMore + "</a>";
+		                                    n = nbrLists;	// the later lists end here too
+		                                    break;
+		                                }
+		                            }
+
 		                            string temp = "";
 		                            if (_UseDetailsView) {
 		                                if (allowAnonymousUsers || !userIsAnonymous) {
@@ -639,8 +640,8 @@ namespace AEColorCalendarWebpart
 
 		                                        temp = detailViewLink;
 		                                        temp = temp.Replace("{id}", listID.ToString());
-		                                        temp = temp.Replace("{title}", lbl);
-		                                        temp = temp.Replace("{location}", loc);
+		                                        temp = temp.Replace("{title}", Uri.EscapeDataString(lbl));
+		                                        temp = temp.Replace("{location}", Uri.EscapeDataString(loc));
 		                                        temp = temp.Replace("{startdate}", itemStart.ToShortDateString());
 		                                        temp = temp.Replace("{enddate}", itemEnd.ToShortDateString());
 		                                        temp = temp.Replace("{starttime}", itemStart.ToShortTimeString());
@@ -705,6 +706,8 @@ namespace AEColorCalendarWebpart
 		                                    if (i1 > 0) {
 		                                        temp = temp.Substring(i1 + 2);
 		                                    }
+		                                    // the link goes into href and onclick attributes: quotes escaped, then encoded
+		                                    temp = SPHttpUtility.HtmlEncode(temp.Replace("'", "%27").Replace("\"", "%22"));
 
 		                                    if (trace) dmp += "<br>URL=" + temp;
 		                                }
@@ -712,8 +715,9 @@ namespace AEColorCalendarWebpart
 
 		                            if (!String.IsNullOrEmpty(sflt) && sflt.EndsWith( "/tiny" )) { tinyBox = true; sflt = sflt.Replace("/tiny", ""); }
 		                            string extra = "";
+		                            int itemCapacity = capacity;
 		                            if (!String.IsNullOrEmpty(sflt) && !bTemplate) {
-		                                columns = fTemplate.Split(';');
+		                                columns = sflt.Split(';');
 		                                int ct = 0;
 
 		                                for (int i = 0; i < columns.Length; i++) {
@@ -727,7 +731,7 @@ namespace AEColorCalendarWebpart
 		                                            } else if (columns[i] == "EndDate") {
 		                                                extra1 = itemEnd.ToShortTimeString();
 		                                            } else if (columns[i] == "Capacity") {
-		                                                capacity = int.Parse(extra1);
+		                                                itemCapacity = int.Parse(extra1);
 		                                                if (!string.IsNullOrEmpty(registerLink)) {
 		                                                    // hide seats
 		                                                    extra1 = ""; 
@@ -1224,7 +1228,7 @@ namespace AEColorCalendarWebpart
 		                                    int nbrAttendees = aelist.GetItems( registerquery ).Count;
 		                                    if (trace) dmp += "<br>Nbr.Attendees=" + nbrAttendees;
 		                                    // check capacity column
-		                                    if (capacity >= 0 && nbrAttendees >= capacity) {
+		                                    if (itemCapacity >= 0 && nbrAttendees >= itemCapacity) {
 		                                        // over capacity
 		                                        if (!string.IsNullOrEmpty(soldOut)) {
 		                                            calsp = calsp + "<div class=AEEventRegisterSoldOut>" + soldOut + "</div>";
@@ -1233,7 +1237,7 @@ namespace AEColorCalendarWebpart
 		                                        string rl1 = registerLink.Replace( "{id}", li.ID.ToString() ).Replace( "{ed}",
 											   string.Format( CultureInfo.InvariantCulture, "{0:d}", itemStart ));
 		                                        calsp = calsp + "<div class=AEEventRegisterButton title='Register..' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" +
-												 rl1 + "&seats=" + capacity +
+												 rl1 + "&seats=" + itemCapacity +
 												 "', title:'Register',dialogReturnValueCallback:ccwpRefreshCallback})}tdql1();\" href='#'>Register</div>";
 		                                    }
 		                                }

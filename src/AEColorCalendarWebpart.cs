@@ -50,6 +50,7 @@ namespace AEColorCalendarWebpart
                 else
                 { webToRun = SPContext.Current.Web; }
 
+                try {
                 string lName = _ListName;
 
                 // A "list" query string value takes the place of the configured list name.
@@ -120,6 +121,7 @@ namespace AEColorCalendarWebpart
                 }
 
                 filterProvider.SetConsumerParameters(new ReadOnlyCollection<ConsumerParameter>(consumerParameters));
+                } finally {
                 // Context objects are disposed only on this path; the plain SPContext.Current.Web
                 // branch leaves its web alone.
                 if (!String.IsNullOrEmpty(siteName) || usingContextSite)
@@ -128,6 +130,7 @@ namespace AEColorCalendarWebpart
                     // site belongs to the request.
                     if (externalSite) { siteToRun.Dispose(); }
                     webToRun.Dispose();
+                }
                 }
             }
         }

@@ -141,8 +141,12 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Contains("at Room 1, east <img src='/_layouts/images/star.png'>", day5);
 
             Response custom = PageHost.Get(PageHost.Page("detailslink", March + "UseDetailsView=\"true\" DetailViewLink=\"/event.aspx?id={id}&t={title}\" FieldTemplate=\"Location/tiny\""));
-            Assert.Contains("href='/event.aspx?id=1&t=Board meeting'", custom.Day(5));
+            Assert.Contains("href='/event.aspx?id=1&t=Board%20meeting'", custom.Day(5));
+            Assert.Contains("url:'/event.aspx?id=5&t=Planning%20%22Q2%22'", custom.Day(21));
+            Assert.Contains("url:'http://intranet/wiki/Saint_Patrick%27s_Day'", custom.Day(19));
             Assert.Contains("height:8px;", custom.Day(5));
+            Assert.Contains("<span class=AECCextra>Room 1, east</span>", custom.Day(5));
+            Assert.DoesNotContain("Columns Error", custom.Body);
         }
 
         // Job 7

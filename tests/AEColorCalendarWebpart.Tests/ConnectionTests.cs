@@ -43,6 +43,9 @@ namespace AEColorCalendarWebpart.Tests
             Response status = PageHost.Get(PageHost.Page("status", March + "StatusColumn=\"Status\"") + "?status=Tentative");
             Assert.Contains("Trip", status.Body);
             Assert.DoesNotContain("Board meeting", status.Body);
+            Response limited = PageHost.Get(PageHost.Page("statuslimit", March + "StatusColumn=\"Status\" NbrItems=\"1\"") + "?status=Tentative");
+            Assert.Contains("Retro", limited.Day(21));
+            Assert.DoesNotContain("more..", limited.Day(21));
         }
 
         // Job 11

@@ -18,6 +18,7 @@ namespace AEColorCalendarWebpart.Tests
             Assert.DoesNotContain(">Register<", r.Day(28));
             Assert.DoesNotContain(">Register<", r.Day(29));
             Assert.DoesNotContain("Sold out", r.Day(29));
+            Assert.Contains("EventID=23&EventDate=03/30/2099&seats=-1'", r.Day(30));
         }
 
         // Job 14
