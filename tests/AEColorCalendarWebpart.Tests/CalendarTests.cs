@@ -9,7 +9,6 @@ namespace AEColorCalendarWebpart.Tests
     {
         const string March = "ListName=\"Calendar\" CalendarStartDate=\"03/01/2030\" ShowTitles=\"true\" ShowTimes=\"true\" ";
 
-        // Job 1
         [Fact]
         public void MonthShowsEventsInTheirCellsWithColorsTimesAndColumns()
         {
@@ -62,7 +61,6 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Contains("Board meeting", column.Body);
         }
 
-        // Job 2
         [Fact]
         public void LegendShowsEachCategoryOnItsColorAtTopOrBottom()
         {
@@ -76,7 +74,6 @@ namespace AEColorCalendarWebpart.Tests
             Assert.DoesNotContain("AECClegend", PageHost.Get(PageHost.Page("legendnone", March + colors + "CategoryLegend=\"none\"")).Body);
         }
 
-        // Job 3
         [Fact]
         public void SeveralCalendarsAreColoredByCalendarOrderNameOrView()
         {
@@ -96,7 +93,6 @@ namespace AEColorCalendarWebpart.Tests
 
         static string NextMonth(Response r) { return Regex.Match(r.Body, "__doPostBack\\('cal\\$cv','(V\\d+)'\\)\" style=\"[^\"]*\">&gt;").Groups[1].Value; }
 
-        // Job 4
         [Fact]
         public void NextMonthShowsItsEventsAndTheSessionRemembersIt()
         {
@@ -108,7 +104,6 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Contains("March 2030", PageHost.Get(march.Url).Body);
         }
 
-        // Job 5
         [Fact]
         public void WeekViewShowsOneWeekAndStepsAWeekAcrossMonthEnds()
         {
@@ -126,7 +121,6 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Equal(7, next.Cells().Count);
         }
 
-        // Job 6
         [Fact]
         public void EventsLinkToTheirDetailsWithTooltipsDayViewAlertsAndTemplates()
         {
@@ -149,7 +143,6 @@ namespace AEColorCalendarWebpart.Tests
             Assert.DoesNotContain("Columns Error", custom.Body);
         }
 
-        // Job 7
         [Fact]
         public void ToolbarShowsTheLinksThatAreOnWithLocalizedLabels()
         {

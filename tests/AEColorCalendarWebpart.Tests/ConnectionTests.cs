@@ -8,7 +8,6 @@ namespace AEColorCalendarWebpart.Tests
     {
         const string March = "ListName=\"Calendar\" CalendarStartDate=\"03/01/2030\" ShowTitles=\"true\" ";
 
-        // Job 10
         [Fact]
         public void ConnectedFilterShowsOnlyMatchingEvents()
         {
@@ -48,7 +47,6 @@ namespace AEColorCalendarWebpart.Tests
             Assert.DoesNotContain("more..", limited.Day(21));
         }
 
-        // Job 11
         [Fact]
         public void ConnectedDateOpensItsMonth()
         {

@@ -7,7 +7,6 @@ namespace AEColorCalendarWebpart.Tests
     {
         const string Both = "ListName=\"Calendar;Holidays\" CalendarStartDate=\"03/01/2030\" ";
 
-        // Job 8
         [Fact]
         public void ExportButtonDownloadsTheMonthAsQuotedCsv()
         {
@@ -24,7 +23,6 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Equal(10, lines.Length);
         }
 
-        // Job 9
         [Fact]
         public void IcalIconDownloadsTheEventEscapedWithAllDayDates()
         {

@@ -17,7 +17,6 @@ namespace AEColorCalendarWebpart.Tests
             return page;
         }
 
-        // Job 13
         [Fact]
         public void TrialRunsThirtyDaysThenOnlyTheMessageRenders()
         {

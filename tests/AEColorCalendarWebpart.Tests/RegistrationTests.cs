@@ -7,7 +7,6 @@ namespace AEColorCalendarWebpart.Tests
     {
         const string March = "ListName=\"Calendar\" CalendarStartDate=\"03/01/2030\" ShowTitles=\"true\" ";
 
-        // Job 12
         [Fact]
         public void FutureEventsOfferRegistrationUntilSoldOutOrRegistered()
         {
@@ -21,7 +20,6 @@ namespace AEColorCalendarWebpart.Tests
             Assert.Contains("EventID=23&EventDate=03/30/2099&seats=-1'", r.Day(30));
         }
 
-        // Job 14
         [Fact]
         public void TraceShowsUnderTheCalendarAndErrorsAbove()
         {
