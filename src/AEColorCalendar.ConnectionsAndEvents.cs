@@ -63,10 +63,7 @@ namespace AEColorCalendarWebpart
                 { lName = lName.Substring(1);}
 
                 if (lName.Contains("|"))
-                    {string[] listNameBits=null;
-                     listNameBits = lName.Split('|');
-                     lName = listNameBits[0];
-                     }
+                    { lName = lName.Split('|')[0]; }
 
                     string[] nameBits = lName.Split(';');
                     lName = nameBits[0];
@@ -159,19 +156,16 @@ namespace AEColorCalendarWebpart
         {
             // The log file lies under the layouts folder, so writing it runs with elevated rights;
             // nothing is written unless logging is on.
-            SPSecurity.CodeToRunElevated elevatedUpdateLogTask = null;
             if (logging)
             {
-                if (elevatedUpdateLogTask == null)
-                    elevatedUpdateLogTask = delegate()
-                    {
+                SPSecurity.RunWithElevatedPrivileges(delegate()
+                {
                     StreamWriter w = new StreamWriter(HttpContext.Current.Server.MapPath("~/_layouts") + "\\aelog.txt", true);
                     // Each line is appended with the date and time before the message.
                     w.WriteLine(DateTime.Today.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":" + message);
                     w.Flush();
                     w.Close();
-                };
-                SPSecurity.RunWithElevatedPrivileges(elevatedUpdateLogTask);
+                });
             }
         }
 
