@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Globalization;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
@@ -63,9 +62,7 @@ namespace AEColorCalendarWebpart
 		        DateTime firstdate = DateTime.Parse(tboxCurDate.Value);
 
 		        // get day of week
-		        int dayOfWeek = 0;
-		        TimeSpan ts = day.Date - firstdate;
-		        dayOfWeek = Convert.ToInt32(ts.TotalDays);
+		        int dayOfWeek = Convert.ToInt32((day.Date - firstdate).TotalDays);
 		        if (trace) dmp += "<li>Day=" + day.Date+ "|" + firstdate.Date+ "|" + dayOfWeek;
 
 		        if (dayOfWeek < 0 || dayOfWeek >= 7) {
@@ -104,7 +101,7 @@ namespace AEColorCalendarWebpart
 		    int approxItemWidth = calendarWidth / nbrdays;
 		    if (calendarWidth == 0) { approxItemWidth = 75; }
 
-		    bool bIfOnlyItem = false; // if only one item
+		    bool bAllDay = false; // an all-day event
 		    bool bSubTitled = false; // do we need to add the day title?
 		    bool bOmitDetails = (!_ShowTitles && !showTimes && !showEndTime && _CropTitles);
 		    if (tinyBox) bOmitDetails = true;
@@ -162,7 +159,7 @@ namespace AEColorCalendarWebpart
 		        try // for locked documents
 		        {
 		            for( int n = 0; n < nbrLists; n++) {
-		                foreach( SPListItem li in (IEnumerable)listItems[n]) {
+		                foreach( SPListItem li in listItems[n]) {
 		                    dayRenderCount++;
 
 		                    step = 2;
@@ -328,19 +325,19 @@ namespace AEColorCalendarWebpart
 
 		                            if (hasAllDayField && li["fAllDayEvent"] == null) {
 		                                step = 9;
-		                                bIfOnlyItem = false;
+		                                bAllDay = false;
 		                            } else if (hasAllDayField) {
-		                                bIfOnlyItem =
+		                                bAllDay =
 								   Convert.ToBoolean( li["fAllDayEvent"].ToString() );
 		                            }
 
 		                            if (trace) dmp += "<br>" + itemStart.ToString() + "-" + itemEnd + "=" + lbl +
-													 "|" + bIfOnlyItem + "|" + multidayevent;
+													 "|" + bAllDay + "|" + multidayevent;
 
 		                            step = 10;
 		                            string tip = "";
 		                            string st = "";
-		                            if (bIfOnlyItem) {
+		                            if (bAllDay) {
 		                                if (!string.IsNullOrEmpty( localeString[0] )) {
 		                                    st = localeString[0] + ":";
 		                                }
@@ -484,7 +481,7 @@ namespace AEColorCalendarWebpart
 		                                } else if (!string.IsNullOrEmpty(defaultCategoryColor)) {
 		                                    s2 = s2 + ";background-color:" + defaultCategoryColor;
 		                                    boxcolor = defaultCategoryFontColor;
-		                                } else if (bIfOnlyItem) {
+		                                } else if (bAllDay) {
 		                                    s2 += ";background-color:#e7e7e7";
 		                                }
 		                            } catch (Exception ec1) {
@@ -672,7 +669,7 @@ namespace AEColorCalendarWebpart
 		                                                        }
 
 		                                                        if (!bEventType) {		// Exception
-		                                                            if (bIfOnlyItem) {
+		                                                            if (bAllDay) {
 		                                                                temp = temp + ".0." +
 																	string.Format( "{0:s}", itemStart.Date ) + "Z";
 		                                                            } else {
@@ -830,17 +827,17 @@ namespace AEColorCalendarWebpart
 		                                                    extra1 = "";
 
 		                                                    foreach (String attachment in li.Attachments) {
-		                                                        string aligner = SPHttpUtility.HtmlEncode(li.Attachments.UrlPrefix + attachment);
+		                                                        string attachmentUrl = SPHttpUtility.HtmlEncode(li.Attachments.UrlPrefix + attachment);
 		                                                        string extension = attachment.Substring(attachment.LastIndexOf('.')).ToLower();
-		                                                        if (trace) dmp += "<br>Attachment=" + aligner + "|" + showPhotos + "|" + ".bmp.gif.jpg.png.jpeg".IndexOf(extension);
+		                                                        if (trace) dmp += "<br>Attachment=" + attachmentUrl + "|" + showPhotos + "|" + ".bmp.gif.jpg.png.jpeg".IndexOf(extension);
 
 		                                                        if (showPhotos && ".bmp.gif.jpg.png.jpeg".IndexOf(extension) >= 0)
 		                                                        {
-		                                                            extra1 = "<img src='" + aligner + "' style='width:100%'>" + extra1;
+		                                                            extra1 = "<img src='" + attachmentUrl + "' style='width:100%'>" + extra1;
 		                                                        }
 		                                                        else
 		                                                        {
-		                                                            extra1 = extra1 + "<a href='" + aligner + "' target=_blank title='view " + SPHttpUtility.HtmlEncode(attachment.Replace("'","")) + "..'><img src='/_layouts/images/attach.gif' border=0 /></a>&nbsp;";
+		                                                            extra1 = extra1 + "<a href='" + attachmentUrl + "' target=_blank title='view " + SPHttpUtility.HtmlEncode(attachment.Replace("'","")) + "..'><img src='/_layouts/images/attach.gif' border=0 /></a>&nbsp;";
 		                                                        }
 		                                                    }
 		                                                }else{
@@ -1001,9 +998,7 @@ namespace AEColorCalendarWebpart
 
 		                            if (_AlertMe) {
 		                                var link = calendarUrl[n] + layoutsPath + "SubNew.aspx?List=" + listGuid[n] + "&ID=" + li.ID;
-		                                var img1 = 3;   // right padding
-		                                calsp = calsp + "<img src='/_layouts/images/alertme.png' style='position:absolute;top:1px;right:" +
-									img1 + "px;z-index:999;cursor:pointer' title='Alert me..' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" +
+		                                calsp = calsp + "<img src='/_layouts/images/alertme.png' style='position:absolute;top:1px;right:3px;z-index:999;cursor:pointer' title='Alert me..' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" +
 									link + "', title:'New Alert'})}tdql1();event.stopPropagation();\">";
 		                            }
 
@@ -1047,7 +1042,7 @@ namespace AEColorCalendarWebpart
 		                                calsp = calsp + "<span class=AECCtimestyle" + ts + ">";
 
 		                                bool bShowTime1 = true;
-		                                if (bIfOnlyItem) {
+		                                if (bAllDay) {
 		                                    if (!string.IsNullOrEmpty(localeString[0])) {
 		                                        calsp = calsp + localeString[0];
 		                                    } else {
